@@ -1,0 +1,8 @@
+namespace BackupAgent.Plugins.SQLServer
+{
+	public enum SQLBackupMethod
+	{
+		FULL,
+		DIFFERENTIAL
+	}
+}

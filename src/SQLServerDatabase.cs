@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data.SqlClient;
+using System.IO;
 using System.Text;
 using BackupAgent.Plugins.Common;
 using BackupAgent.Utils.System;
@@ -87,7 +88,7 @@ namespace BackupAgent.Plugins.SQLServer
 
 		public string RenderSerializedFileName()
 		{
-			return Win32.MapPath(this.TempLocation, this.Name + (this.Differential ? "_DIFF" : "_FULL") + ".config");
+			return Win32.MapPath(this.TempLocation, Path.ChangeExtension(this.RenderTempFileName(), ".config"));
 		}
 
 		// alternate: the retry after SQL error 3035 (no full backup to base a differential on) takes a full backup

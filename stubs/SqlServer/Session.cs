@@ -220,15 +220,16 @@ namespace Stubs.SqlServer
 				{
 					Dictionary<string, string> moves = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 					bool recovery = true;
-					foreach (string option in match.Groups[3].Value.Split(','))
+					foreach (string part in match.Groups[3].Value.Split(','))
 					{
-						Match move = Regex.Match(option.Trim(), @"^MOVE (@\w+) TO (@\w+)$", RegexOptions.IgnoreCase);
+						string option = part.Trim();
+						Match move = Regex.Match(option, @"^MOVE (@\w+) TO (@\w+)$", RegexOptions.IgnoreCase);
 						if (move.Success)
 							moves[Value(values, move.Groups[1].Value)] = Value(values, move.Groups[2].Value);
-						else if (Regex.IsMatch(option.Trim(), "^NORECOVERY$", RegexOptions.IgnoreCase))
+						else if (Regex.IsMatch(option, "^NORECOVERY$", RegexOptions.IgnoreCase))
 							recovery = false;
-						else if (!Regex.IsMatch(option.Trim(), "^(REPLACE|RECOVERY)$", RegexOptions.IgnoreCase))
-							throw new ServerError(102, 15, "Incorrect syntax near '" + option.Trim() + "'.");
+						else if (!Regex.IsMatch(option, "^(REPLACE|RECOVERY)$", RegexOptions.IgnoreCase))
+							throw new ServerError(102, 15, "Incorrect syntax near '" + option + "'.");
 					}
 					this.server.Restore(Value(values, match.Groups[1].Value), Value(values, match.Groups[2].Value), moves, recovery);
 					this.Done(done, 0, 0);

@@ -217,6 +217,8 @@ namespace BackupAgent.Plugins.SQLServer
 											HostName = this.SqlHost,
 											UserName = this.SqlUserId,
 											UserPass = this.SqlUserPass,
+											Active = this.SqlActive,
+											UseIntegratedSecurity = this.SqlUseIntegratedSecurity,
 											TempDir = this.tempLocation,
 											ServerName = this.ServerName
 											};
@@ -317,9 +319,12 @@ namespace BackupAgent.Plugins.SQLServer
 				if (((SQLServerBackend)(o)).Databases == null)
 					((SQLServerBackend)(o)).GetDatabases(false);
 				
+				if (((SQLServerBackend)(o)).Databases != null)
+				{
 				foreach(SQLServerDatabase sd in ((SQLServerBackend)(o)).Databases)
 				{
 					if (sd.IsBackupable) result.Add(sd.FullPath);
+				}
 				}
 			}
 
@@ -521,6 +526,7 @@ namespace BackupAgent.Plugins.SQLServer
 				return false;
 
 			this.Init();
+			this.GetDatabases(true);
 
 			SQLServerDatabase full = this.RestoreConfigs[0] as SQLServerDatabase;
 			string targetDatabaseName = full.Name;
@@ -672,16 +678,19 @@ namespace BackupAgent.Plugins.SQLServer
 			// serialize database
 			try
 			{
-				Stream stream = new FileStream(database.SerializedFilename,FileMode.Create);
-				IFormatter formatter = new BinaryFormatter();
-				formatter.Serialize(stream,database);
-				stream.Close();
+				using (Stream stream = new FileStream(database.SerializedFilename,FileMode.Create))
+				{
+					IFormatter formatter = new BinaryFormatter();
+					formatter.Serialize(stream,database);
+					stream.Close();
+				}
 			}
 			catch(Exception ex)
 			{
 				DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Error,new object[] { database }, "Could not serialize!",ex.ToString(),ex.StackTrace);
 				if (NUnitTesting)
 					Console.WriteLine("Could not serialize!\n{0}",ex.ToString());
+				throw;
 			}
 		}
 
@@ -710,6 +719,7 @@ namespace BackupAgent.Plugins.SQLServer
 			try
 			{
 				IFormatter formatter = new BinaryFormatter();
+				formatter.Binder = new SQLServerDatabaseBinder();
 				SQLServerDatabase db = formatter.Deserialize(stream) as SQLServerDatabase;
 				return db;
 			}
@@ -837,6 +847,8 @@ namespace BackupAgent.Plugins.SQLServer
 
 		public SQLServerDatabase GetDatabaseByFullPath(string fullPath)
 		{
+			if (databases == null)
+				return null;
 			foreach(SQLServerDatabase db in databases)
 			{
                 if (db.FullPath.Equals(fullPath))
@@ -851,6 +863,8 @@ namespace BackupAgent.Plugins.SQLServer
             {
                 GetDatabases(true);
             }
+            if (databases == null)
+                return null;
 
             foreach (SQLServerDatabase db in databases)
             {
@@ -885,6 +899,7 @@ namespace BackupAgent.Plugins.SQLServer
 			try
 			{
 				conn.Open();
+				conn.Close();
 			}
 			catch(Exception ex)
 			{

@@ -21,6 +21,7 @@ namespace BackupAgent.Plugins.SQLServer
 
 		private Hashtable dbFilesFromToNames = new Hashtable();
 
+		[NonSerialized]
 		public Exception error;
 		#endregion
 

@@ -77,6 +77,9 @@ namespace BackupAgent.Plugins.SQLServer.Tests
 			Assert.IsTrue(plugin.TestConnection(this.host, "backup", "secret", false));
 			Assert.IsFalse(plugin.TestConnection(this.host, "backup", "wrong", false));
 			Assert.IsFalse(new SQLServerBackend().Initialize(this.Config("wrong")));
+			SQLServerBackend reloaded = new SQLServerBackend();
+			Assert.IsTrue(reloaded.Initialize(plugin.GetConfig()));
+			Assert.IsNotNull(reloaded.GetBackupItems());
 		}
 
 		[Test]
@@ -88,6 +91,10 @@ namespace BackupAgent.Plugins.SQLServer.Tests
 			Assert.AreEqual("hr", server.Nodes[0].Text);
 			Assert.AreEqual(4096, ((SQLServerDatabase)server.Nodes[1].Tag).Length);
 			Assert.AreEqual(new string[] { "\\" + this.host + "\\hr", this.salesPath }, plugin.GetValidPaths(plugin.FullPath).ToArray());
+			SQLServerBackend refused = new SQLServerBackend();
+			Assert.IsFalse(refused.Initialize(this.Config("wrong")));
+			Assert.AreEqual(0, refused.GetValidPaths(refused.FullPath).Count);
+			Assert.IsNull(refused.GetDatabase("sales"));
 		}
 
 		[Test]
@@ -99,6 +106,14 @@ namespace BackupAgent.Plugins.SQLServer.Tests
 			Assert.IsTrue(File.Exists((string)files[0]));
 			Assert.IsTrue(File.Exists((string)files[1]));
 			Assert.AreEqual(DateTime.Today, plugin.GetLastBackupDateForDatabase("sales").Date);
+			string hrPath = "\\" + this.host + "\\hr";
+			foreach (string blocked in new string[] { "hr_FULL.bak", "hr_FULL.config" })
+			{
+				Directory.CreateDirectory(Path.Combine(this.temp, blocked));
+				Assert.Catch(delegate { plugin.Backup(hrPath); });
+				Directory.Delete(Path.Combine(this.temp, blocked));
+			}
+			Assert.IsTrue(this.Plugin().LoadRestoreConfig((string)plugin.Backup(hrPath)[1]));
 		}
 
 		[Test]
@@ -129,14 +144,14 @@ namespace BackupAgent.Plugins.SQLServer.Tests
 		public void RestoresAsANewCopyEachTime()
 		{
 			ArrayList files = this.Plugin().Backup(this.salesPath);
-			foreach (string copy in new string[] { "sales_copy", "sales_copy(1)" })
+			SQLServerBackend plugin = this.Plugin();
+			for (int i = 0; i < 2; i++)
 			{
-				SQLServerBackend plugin = this.Plugin();
 				Assert.IsTrue(plugin.LoadRestoreConfig((string)files[1]));
 				plugin.CreateCopy = true;
 				Assert.IsTrue(plugin.DoRestore(null, null));
-				Assert.Contains(copy, this.Names(plugin.GetDatabases(true)));
 			}
+			Assert.AreEqual(new string[] { "hr", "sales", "sales_copy", "sales_copy(1)" }, this.Names(plugin.GetDatabases(true)).ToArray());
 			Assert.AreEqual(this.Bytes(3000, 1), File.ReadAllBytes(Path.Combine(this.temp, "sales.mdf")));
 		}
 

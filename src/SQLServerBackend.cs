@@ -23,7 +23,7 @@ namespace BackupAgent.Plugins.SQLServer
 		#region "Constants"
 		private const string Copy = "_copy";
 		private const string CopyWithBracket = Copy +"(";
-        private const string NumarableCopy = Copy + "({0})";
+        private const string NumberedCopy = Copy + "({0})";
 		#endregion
 
 		#region "Fields"
@@ -1275,11 +1275,11 @@ namespace BackupAgent.Plugins.SQLServer
                         int indexOfCopy = databaseName.IndexOf(Copy) + Copy.Length + 1;
                         string copyCountWithoutBracket = databaseName.Substring(indexOfCopy, databaseName.Length - indexOfCopy);
                         int copyCount = Convert.ToInt32(copyCountWithoutBracket.Remove(copyCountWithoutBracket.Length-1));
-                        newDatabaseName = string.Format(originalname + NumarableCopy, (copyCount + 1).ToString());
+                        newDatabaseName = string.Format(originalname + NumberedCopy, (copyCount + 1).ToString());
                     }
                     else
                     {
-                        newDatabaseName = string.Format(originalname + NumarableCopy, (1).ToString());
+                        newDatabaseName = string.Format(originalname + NumberedCopy, (1).ToString());
                     }
                 }
                 else //if databaseName is original 

@@ -1272,7 +1272,7 @@ namespace BackupAgent.Plugins.SQLServer
                     // if latest _copy contains _copy( -> omit it because the _copy hierarchy is broken, we need to generate a new copy name (originalName_copy(1))
                     if(databaseName.Contains(CopyWithBracket))
                     {
-                        int indexOfCopy = databaseName.IndexOf(Copy) + Copy.Length + 1;
+                        int indexOfCopy = databaseName.IndexOf(Copy) + CopyWithBracket.Length;
                         string copyCountWithoutBracket = databaseName.Substring(indexOfCopy, databaseName.Length - indexOfCopy);
                         int copyCount = Convert.ToInt32(copyCountWithoutBracket.Remove(copyCountWithoutBracket.Length-1));
                         newDatabaseName = string.Format(originalname + NumberedCopy, (copyCount + 1).ToString());

@@ -988,7 +988,7 @@ namespace BackupAgent.Plugins.SQLServer
 						{
 							sd.BackupCommand.ExecuteNonQuery();
 							if (NUnitTesting)
-								Console.WriteLine("Executed SQL=["+sd.BackupCommand.CommandText.ToString() + "]");
+								Console.WriteLine("Executed SQL=["+sd.BackupCommand.CommandText + "]");
 						}
 					}
 				}
@@ -1172,7 +1172,7 @@ namespace BackupAgent.Plugins.SQLServer
 						if (sd.DoRestore)
 						{
 							if (NUnitTesting)
-								Console.WriteLine("Executing SQL=[" + sd.RestoreCommand.CommandText.ToString() + "]");
+								Console.WriteLine("Executing SQL=[" + sd.RestoreCommand.CommandText + "]");
 							sd.RestoreCommand.CommandTimeout = 0;
 							sd.RestoreCommand.ExecuteNonQuery();
 						}
@@ -1275,11 +1275,11 @@ namespace BackupAgent.Plugins.SQLServer
                         int indexOfCopy = databaseName.IndexOf(Copy) + CopyWithBracket.Length;
                         string copyCountWithoutBracket = databaseName.Substring(indexOfCopy, databaseName.Length - indexOfCopy);
                         int copyCount = Convert.ToInt32(copyCountWithoutBracket.Remove(copyCountWithoutBracket.Length-1));
-                        newDatabaseName = string.Format(originalname + NumberedCopy, (copyCount + 1).ToString());
+                        newDatabaseName = string.Format(originalname + NumberedCopy, copyCount + 1);
                     }
                     else
                     {
-                        newDatabaseName = string.Format(originalname + NumberedCopy, (1).ToString());
+                        newDatabaseName = string.Format(originalname + NumberedCopy, 1);
                     }
                 }
                 else //if databaseName is original 
